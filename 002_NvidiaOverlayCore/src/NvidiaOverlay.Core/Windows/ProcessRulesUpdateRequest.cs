@@ -1,0 +1,1 @@
+internal sealed record ProcessRulesUpdateRequest(string Mode, string RulesText);

@@ -1,0 +1,24 @@
+using System;
+
+namespace NvidiaOverlayCore.Instant_Replay_Controls
+{
+    internal sealed record InstantReplayControlPlan(
+        Guid AttemptId,
+        DateTimeOffset CreatedAt,
+        string RequestedState,
+        bool ExecuteRequested,
+        bool ExperimentalWriteEnabled,
+        string ExecutionMode,
+        bool VerifiedWriteControl,
+        bool InternalCommandPathVerified,
+        bool CanExecute,
+        string Outcome,
+        string Summary,
+        object? CurrentState,
+        object? ObservedState,
+        ControlCandidate? Candidate,
+        HotkeyBinding? Hotkey,
+        string[] Preconditions,
+        string[] Notes
+    );
+}

@@ -1,0 +1,4 @@
+internal interface IObserverAcquisitionMode
+{
+    Task RunAsync(IObserverEventSink sink, CancellationToken cancellationToken);
+}

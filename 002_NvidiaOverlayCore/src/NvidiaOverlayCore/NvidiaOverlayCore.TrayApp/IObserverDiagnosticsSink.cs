@@ -1,0 +1,4 @@
+internal interface IObserverDiagnosticsSink
+{
+    void Update(Func<ObserverDiagnosticsSnapshot, ObserverDiagnosticsSnapshot> update);
+}

@@ -1,0 +1,4 @@
+internal interface IObserverEventSink
+{
+    Task PublishAsync(NvidiaObserverEvent evt, CancellationToken cancellationToken);
+}

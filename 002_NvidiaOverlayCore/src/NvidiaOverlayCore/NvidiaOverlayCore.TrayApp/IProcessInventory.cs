@@ -1,0 +1,4 @@
+internal interface IProcessInventory
+{
+    ProcessInventorySnapshot Capture();
+}

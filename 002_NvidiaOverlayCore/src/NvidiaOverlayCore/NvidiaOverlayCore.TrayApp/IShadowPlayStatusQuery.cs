@@ -1,0 +1,4 @@
+internal interface IShadowPlayStatusQuery
+{
+    ShadowPlayStatusQueryResult TryQueryStatus();
+}

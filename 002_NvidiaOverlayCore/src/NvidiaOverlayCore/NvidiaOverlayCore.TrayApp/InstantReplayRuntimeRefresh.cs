@@ -1,0 +1,6 @@
+internal interface IInstantReplayRuntimeRefresh
+{
+    Task<InstantReplayRuntimeRefreshResult> TryRefreshAsync(
+        InstantReplaySnapshot? currentSnapshot,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,4 @@
+using System.Runtime.InteropServices;
+
+[UnmanagedFunctionPointer(CallingConvention.Winapi)]
+internal delegate void NvidiaShadowPlayCallback(int callbackId, long wParam, long lParam);
