@@ -585,7 +585,7 @@ internal sealed class OverlayStateStore
                 .ThenBy(x => x.command)
                 .ToArray();
 
-            var recent = observations
+            var recent = observations.AsEnumerable()
                 .Reverse()
                 .Take(Math.Max(1, take))
                 .Reverse()
@@ -646,8 +646,8 @@ internal sealed class OverlayStateStore
         lock (_gate)
         {
             return new OverlayDiagnosticsCompatibilitySnapshot(
-                ModuleId: "compatibility-snapshot",
-                Behavior: "diagnostics-only",
+                Kind: "compatibility-snapshot",
+                Authority: "diagnostics-only",
                 InstantReplay: BuildInstantReplaySnapshot(),
                 Recording: BuildRecordingSnapshot(),
                 Microphone: BuildMicrophoneSnapshot(),

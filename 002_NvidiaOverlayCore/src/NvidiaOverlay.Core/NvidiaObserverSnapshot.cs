@@ -14,3 +14,10 @@ internal sealed record NvidiaObserverSnapshot(
     string? LastEvidenceId = null,
     string? SourceBuild = null,
     RuntimeEvidence? LastRuntimeEvidence = null);
+
+internal sealed record RuntimeEvidence(
+    string Source,
+    string RawKind,
+    double Confidence,
+    string? EvidenceId,
+    string? SourceBuild);

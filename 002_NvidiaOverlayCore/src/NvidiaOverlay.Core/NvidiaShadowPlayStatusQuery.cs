@@ -23,6 +23,28 @@ internal sealed class NvidiaShadowPlayStatusQuery : IShadowPlayStatusQuery
         _logger = logger;
     }
 
+    public ShadowPlayStatusQueryResult TryQueryStatus()
+    {
+        var dllPath = ResolveDllPath();
+        if (!File.Exists(dllPath))
+        {
+            return new ShadowPlayStatusQueryResult(false, false, null, "dll-not-found", $"The NVIDIA ShadowPlay API library was not found at {dllPath}.");
+        }
+
+        try
+        {
+            var library = NativeLibrary.Load(dllPath);
+            var factory = Marshal.GetDelegateForFunctionPointer<CreateFactoryDelegate>(NativeLibrary.GetExport(library, "CreateShadowPlayApiInterface"));
+            var result = TryCreateAndQuery(factory, PreferredClient);
+            return result.Resolved ? result : TryCreateAndQuery(factory, FallbackClient);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Live NVIDIA status query failed.");
+            return new ShadowPlayStatusQueryResult(true, false, null, "query-failed", $"Live NVIDIA status query failed: {ex.Message}");
+        }
+    }
+
     private ShadowPlayStatusQueryResult TryCreateAndQuery(CreateFactoryDelegate factory, int client)
     {
         using var setup = FactorySetup.Create(client);

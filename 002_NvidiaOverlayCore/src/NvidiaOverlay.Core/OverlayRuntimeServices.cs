@@ -17,13 +17,13 @@ public static class OverlayRuntimeServices
         services.AddSingleton<InstantReplayEvidenceResolver>();
         services.AddSingleton<IProcessInventory, WindowsProcessInventory>();
         services.AddSingleton<HotkeyOverlayCommandExecutor>();
-        services.AddSingleton<InternalNvspOverlayCommandExecutor>();
+        services.AddSingleton<DisabledOverlayCommandExecutor>();
         services.AddSingleton<IOverlayCommandExecutor>(sp =>
         {
             var options = sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<OverlayOptions>>().Value;
             var mode = options.ExperimentalWriteMode?.Trim().ToLowerInvariant() ?? "hotkey";
             var hotkeyExecutor = sp.GetRequiredService<HotkeyOverlayCommandExecutor>();
-            var internalExecutor = sp.GetRequiredService<InternalNvspOverlayCommandExecutor>();
+            var internalExecutor = sp.GetRequiredService<DisabledOverlayCommandExecutor>();
             return mode switch
             {
                 "internal" => internalExecutor,

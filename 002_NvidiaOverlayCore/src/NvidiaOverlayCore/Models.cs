@@ -16,10 +16,10 @@ public sealed record SubsystemResult(
     DateTimeOffset CheckedAt,
     string Status,
     Dictionary<string, string?> Observed,
-    IEnumerable<ControlCandidate> ControlCandidates,
+    IEnumerable<SubsystemControlCandidate> ControlCandidates,
     IEnumerable<string> Issues);
 
-public sealed record ControlCandidate(
+public sealed record SubsystemControlCandidate(
     string Control,
     string ControlType,
     string DisplayName,
@@ -46,7 +46,7 @@ public sealed record ControlCandidate(
     public IReadOnlyList<string>? SubOptions { get; init; } = SubOptions;
 }
 
-public sealed record HotkeyBinding(
+public sealed record ObservedHotkeyBinding(
     string Action,
     string Gesture,
     string TargetProcess,

@@ -14,7 +14,7 @@ public interface ISubsystemInspector
 
 internal sealed record CaptureActionPlan(
     Guid AttemptId,
-    DateTimeOffset CreatedAt,
+    DateTimeOffset Timestamp,
     string Control,
     string RequestedState,
     bool ExecuteRequested,
@@ -25,11 +25,11 @@ internal sealed record CaptureActionPlan(
     bool CanExecute,
     string Outcome,
     string Summary,
-    object? CurrentState,
+    object? CurrentObservedState,
     object? ObservedState,
     ControlCandidate? Candidate,
     HotkeyBinding? Hotkey,
-    string[] Preconditions,
+    string[] Confirmation,
     string[] Notes);
 
 internal sealed record ControlExecutionResult(
@@ -43,3 +43,20 @@ internal sealed record ControlExecutionResult(
     object? ObservedState,
     HotkeyBinding? Hotkey,
     string[] Notes);
+
+internal sealed record ControlCandidate(
+    string Operation,
+    int Command,
+    string Meaning,
+    string Confidence,
+    bool Observed,
+    string[] Evidence);
+
+internal sealed record ControlExecutorStatus(
+    string Mode,
+    bool VerifiedWriteControl,
+    bool InternalCommandPathVerified,
+    bool CanExecute,
+    string Summary,
+    string[] Notes,
+    HotkeyBinding? Hotkey);

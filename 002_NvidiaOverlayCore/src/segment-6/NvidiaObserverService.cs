@@ -60,7 +60,7 @@ internal sealed class NvidiaCallbackAcquisitionMode : IObserverAcquisitionMode
                             $"callback-bootstrap-failed:{step.Name}:{bootstrapFailureReason}",
                             Confidence: 1.0,
                             RuntimeRunning: runtimeRunning,
-                            RawEvidence: step.Name,
+                            EvidenceId: step.Name,
                             SourceBuild: _native.GetSourceBuild()),
                         cancellationToken);
                     return;
@@ -137,7 +137,7 @@ internal sealed class NvidiaCallbackAcquisitionMode : IObserverAcquisitionMode
                     connectedReason,
                     Confidence: 1.0,
                     RuntimeRunning: runtimeRunning,
-                    RawEvidence: validationEvidence,
+                    EvidenceId: validationEvidence,
                     SourceBuild: _native.GetSourceBuild()),
                 cancellationToken);
 
@@ -153,7 +153,7 @@ internal sealed class NvidiaCallbackAcquisitionMode : IObserverAcquisitionMode
                     connectedSnapshotReason,
                     Confidence: 1.0,
                     RuntimeRunning: runtimeRunning,
-                    RawEvidence: validationEvidence,
+                    EvidenceId: validationEvidence,
                     SourceBuild: _native.GetSourceBuild()),
                 cancellationToken);
 
@@ -523,7 +523,7 @@ internal static class NvidiaCallbackEventTranslator
                 timestamp,
                 $"callback:{callbackId} wParam:{wParam} lParam:{lParam}",
                 1.0,
-                RawEvidence: null,
+                EvidenceId: null,
                 SourceBuild: sourceBuild);
     }
 }

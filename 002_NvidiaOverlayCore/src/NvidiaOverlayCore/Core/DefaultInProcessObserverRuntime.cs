@@ -26,12 +26,12 @@ internal sealed class DefaultInProcessObserverRuntime : IInProcessObserverRuntim
         var detector = new ObserverCapabilityDetector(new ObserverOptions(
             OverlayDirectory: options.OverlayDirectory ?? string.Empty,
             PipeName: UnusedStandalonePipeName,
-            RequestedMode: resolvedMode,
+            Mode: resolvedMode,
             false,
             EnableExperimentalObserverModes: options.EnableExperimentalObserverModes,
             EnableRealCallbackMode: options.EnableRealCallbackMode,
-            EnableObserverCallbackRegistration: options.EnableObserverCallbackRegistration,
-            EnableObserverBootstrapProbes: options.EnableObserverBootstrapProbes,
+            EnableCallbackRegistration: options.EnableObserverCallbackRegistration,
+            EnableBootstrapProbes: options.EnableObserverBootstrapProbes,
             ShadowPlayApiPath: options.ShadowPlayApiPath,
             DiagnosticsSink: _diagnosticsSink));
 

@@ -21,14 +21,14 @@ internal sealed class DisabledOverlayCommandExecutor : IOverlayCommandExecutor
     public Task<ControlExecutionResult> ExecuteAsync(ControlCandidate candidate, CancellationToken cancellationToken)
     {
         return Task.FromResult(new ControlExecutionResult(
-            Requested: false,
+            Executed: false,
             VerifiedWriteControl: false,
             InternalCommandPathVerified: false,
-            Executed: false,
+            CanExecute: false,
             Outcome: "blocked-unimplemented",
             Summary: $"Execution path for {candidate.Operation} cmd {candidate.Command} is not implemented.",
             ExecutionMode: "disabled",
-            BeforeValue: null,
+            ObservedState: null,
             Hotkey: null,
             Notes: new[]
             {

@@ -15,7 +15,7 @@ internal sealed class DiskBackedInstantReplayRuntimeRefresh : IInstantReplayRunt
     {
         _ = cancellationToken;
 
-        _store.RefreshFromDisk(updateSummaryMetadata: false);
+        _store.RefreshFromDisk(resetLogPositions: false);
         var diskSnapshot = _store.ReadInstantReplaySnapshot();
         var hasNewRuntimeObservation =
             diskSnapshot.RuntimeObservedAt.HasValue

@@ -82,14 +82,14 @@ internal sealed class FallbackOverlayCommandExecutor : IOverlayCommandExecutor
             if (!fallbackStatus.CanExecute)
             {
                 return new ControlExecutionResult(
-                    Requested: false,
+                    Executed: false,
                     VerifiedWriteControl: primaryStatus.VerifiedWriteControl || fallbackStatus.VerifiedWriteControl,
                     InternalCommandPathVerified: primaryStatus.InternalCommandPathVerified,
-                    Executed: false,
+                    CanExecute: false,
                     Outcome: "blocked-unavailable",
                     Summary: $"{suppressionSummary} Fallback route unavailable: {fallbackStatus.Summary}",
                     ExecutionMode: $"{primaryStatus.Mode}+fallback-{fallbackStatus.Mode}",
-                    BeforeValue: null,
+                    ObservedState: null,
                     Hotkey: primaryStatus.Hotkey ?? fallbackStatus.Hotkey,
                     Notes: primaryStatus.Notes
                         .Concat(new[] { "Primary execution is suppressed until the cooldown expires." })

@@ -4,7 +4,7 @@ namespace NvidiaOverlayCore.Instant_Replay_Controls
 {
     internal sealed record InstantReplayControlPlan(
         Guid AttemptId,
-        DateTimeOffset CreatedAt,
+        DateTimeOffset Timestamp,
         string RequestedState,
         bool ExecuteRequested,
         bool ExperimentalWriteEnabled,
@@ -14,11 +14,11 @@ namespace NvidiaOverlayCore.Instant_Replay_Controls
         bool CanExecute,
         string Outcome,
         string Summary,
-        object? CurrentState,
+        object? CurrentObservedState,
         object? ObservedState,
         ControlCandidate? Candidate,
         HotkeyBinding? Hotkey,
-        string[] Preconditions,
+        string[] Confirmation,
         string[] Notes
     );
 }

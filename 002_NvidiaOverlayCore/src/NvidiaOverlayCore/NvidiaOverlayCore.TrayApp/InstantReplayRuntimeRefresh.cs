@@ -4,3 +4,11 @@ internal interface IInstantReplayRuntimeRefresh
         InstantReplaySnapshot? currentSnapshot,
         CancellationToken cancellationToken);
 }
+
+internal sealed record InstantReplayRuntimeRefreshResult(
+    bool Attempted,
+    bool Refreshed,
+    bool? RuntimeRunning,
+    string Outcome,
+    string Summary,
+    InstantReplaySnapshot? Snapshot);

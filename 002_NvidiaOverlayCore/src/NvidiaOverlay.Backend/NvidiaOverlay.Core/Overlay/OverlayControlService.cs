@@ -259,10 +259,10 @@ sealed class OverlayControlService
         if (!execute)
         {
             return new ControlExecutionResult(
-                ExecuteRequested: false,
+                Executed: false,
                 VerifiedWriteControl: executorStatus.VerifiedWriteControl,
                 InternalCommandPathVerified: executorStatus.InternalCommandPathVerified,
-                ExperimentalWriteEnabled: experimentalEnabled && executorStatus.CanExecute,
+                CanExecute: experimentalEnabled && executorStatus.CanExecute,
                 Outcome: "dry-run",
                 Summary: executorStatus.Summary,
                 ExecutionMode: executorStatus.Mode,
@@ -274,10 +274,10 @@ sealed class OverlayControlService
         if (!experimentalEnabled)
         {
             return new ControlExecutionResult(
-                ExecuteRequested: false,
+                Executed: false,
                 VerifiedWriteControl: executorStatus.VerifiedWriteControl,
                 InternalCommandPathVerified: executorStatus.InternalCommandPathVerified,
-                ExperimentalWriteEnabled: false,
+                CanExecute: false,
                 Outcome: "blocked-disabled",
                 Summary: "Execution was requested, but experimental write mode is disabled.",
                 ExecutionMode: executorStatus.Mode,
@@ -294,10 +294,10 @@ sealed class OverlayControlService
         if (_options.ForceDryRunExecution)
         {
             return new ControlExecutionResult(
-                ExecuteRequested: false,
+                Executed: false,
                 VerifiedWriteControl: executorStatus.VerifiedWriteControl,
                 InternalCommandPathVerified: executorStatus.InternalCommandPathVerified,
-                ExperimentalWriteEnabled: false,
+                CanExecute: false,
                 Outcome: "blocked-force-dry-run",
                 Summary: "Execution was requested, but force dry-run safety mode is enabled.",
                 ExecutionMode: executorStatus.Mode,
