@@ -43,8 +43,9 @@ internal sealed class NamedPipeWorkerServer : IAsyncDisposable
             }
 
             _loopCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            _requestLoopTask = Task.Run(() => RunRequestLoopAsync(_loopCts.Token), CancellationToken.None);
-            _eventLoopTask = Task.Run(() => RunEventLoopAsync(_loopCts.Token), CancellationToken.None);
+            var loopToken = _loopCts.Token;
+            _requestLoopTask = Task.Run(() => RunRequestLoopAsync(loopToken), CancellationToken.None);
+            _eventLoopTask = Task.Run(() => RunEventLoopAsync(loopToken), CancellationToken.None);
         }
 
         await _eventPump.StartAsync(cancellationToken);

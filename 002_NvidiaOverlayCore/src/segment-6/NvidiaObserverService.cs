@@ -523,6 +523,7 @@ internal static class NvidiaCallbackEventTranslator
                 timestamp,
                 $"callback:{callbackId} wParam:{wParam} lParam:{lParam}",
                 1.0,
+                RuntimeRunning: callbackId switch { 3 => true, 4 => false, _ => null },
                 EvidenceId: null,
                 SourceBuild: sourceBuild);
     }
