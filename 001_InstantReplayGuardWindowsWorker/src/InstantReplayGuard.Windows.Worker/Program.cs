@@ -17,7 +17,7 @@ internal class Program
                 try
                 {
                     await workerServer.StartAsync();
-                    await Task.Delay(Timeout.InfiniteTimeSpan);
+                    await Task.Delay(Timeout.InfiniteTimeSpan, host.GetRequiredService<Microsoft.Extensions.Hosting.IHostApplicationLifetime>().ApplicationStopping).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
                 finally
                 {
