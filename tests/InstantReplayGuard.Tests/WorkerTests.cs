@@ -101,6 +101,7 @@ public sealed class WorkerTests
         Assert.Equal("request-failed", unknown["error"]!["code"]!.GetValue<string>());
         Assert.Equal("request-failed", missingField["error"]!["code"]!.GetValue<string>());
         Assert.Equal("invalid-json", notJson["error"]!["code"]!.GetValue<string>());
+        Assert.Equal(("7", "7", null), (unknown["id"]?.GetValue<string>(), missingField["id"]?.GetValue<string>(), notJson["id"]?.GetValue<string>()));
         Assert.Equal(2, worker.Get<AlwaysOnPolicyStore>().GetState().PollIntervalSeconds);
         Assert.True(health["ok"]!.GetValue<bool>());
     }

@@ -148,9 +148,10 @@ internal sealed class NamedPipeWorkerServer : IAsyncDisposable
             }
 
             NamedPipeEnvelope response;
+            NamedPipeEnvelope? request = null;
             try
             {
-                var request = JsonSerializer.Deserialize<NamedPipeEnvelope>(line, OverlayStateStore.IpcJsonOptions);
+                request = JsonSerializer.Deserialize<NamedPipeEnvelope>(line, OverlayStateStore.IpcJsonOptions);
                 if (request is null)
                 {
                     response = NamedPipeEnvelope.CreateError(null, "invalid-request", "The pipe request was empty.");
@@ -162,12 +163,12 @@ internal sealed class NamedPipeWorkerServer : IAsyncDisposable
             }
             catch (JsonException)
             {
-                response = NamedPipeEnvelope.CreateError(null, "invalid-json", "The pipe request payload was invalid JSON.");
+                response = NamedPipeEnvelope.CreateError(request?.Id, "invalid-json", "The pipe request payload was invalid JSON.");
             }
             catch (Exception exception)
             {
                 _logger.LogWarning(exception, "Named pipe request handling failed.");
-                response = NamedPipeEnvelope.CreateError(null, "request-failed", "The worker could not handle the pipe request.");
+                response = NamedPipeEnvelope.CreateError(request?.Id, "request-failed", "The worker could not handle the pipe request.");
             }
 
             try

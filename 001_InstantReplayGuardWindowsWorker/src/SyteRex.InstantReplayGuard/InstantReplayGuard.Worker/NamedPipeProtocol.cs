@@ -39,7 +39,7 @@ public sealed record NamedPipeEnvelope(
         return new NamedPipeEnvelope(ProtocolVersion, type, null, payload, null);
     }
 
-    public static NamedPipeEnvelope CreateError(string id, string code, string message)
+    public static NamedPipeEnvelope CreateError(string? id, string code, string message)
     {
         return new NamedPipeEnvelope(ProtocolVersion, ResponseType, id, null, new NamedPipeError(code, message));
     }
