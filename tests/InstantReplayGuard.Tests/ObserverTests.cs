@@ -74,6 +74,21 @@ public sealed class ObserverTests : IDisposable
     }
 
     [Fact]
+    public void CallbackNative_TwoSignalsBetweenReads_AreReadInOrder()
+    {
+        var log = Path.Combine(_overlayDirectory, "CaptureCore.log");
+        File.WriteAllText(log, "[01:00:00:00:000] CaptureCore started\n");
+        var native = new NvidiaShadowPlayNative(CallbackOptions());
+        Assert.False(native.TryReadCallback(0, TimeSpan.Zero, out _, out _));
+
+        File.AppendAllText(log, $"[{DateTime.Now:dd:HH:mm:ss:fff}] CaptureSessionControl: IN 1 cmd: (IR_STOP)\n[{DateTime.Now:dd:HH:mm:ss:fff}] CaptureSessionControl: IN 1 cmd: (IR_START)\n");
+
+        Assert.True(native.TryReadCallback(0, TimeSpan.Zero, out var first, out _));
+        Assert.True(native.TryReadCallback(0, TimeSpan.Zero, out var second, out _));
+        Assert.Equal((4, 3), (first.CallbackId, second.CallbackId));
+    }
+
+    [Fact]
     public void StateStore_IrOn_ConfirmsOnAndFeedsOverlayStore()
     {
         var (store, applicator, overlayStore) = CreateStores();

@@ -38,8 +38,9 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
         @"^\[(?<day>\d{1,2}):(?<hour>\d{1,2}):(?<minute>\d{1,2}):(?<second>\d{1,2}):(?<millisecond>\d{1,3})\]",
         RegexOptions.Compiled);
     private readonly ObserverOptions _options;
-    private readonly List<NvidiaShadowPlayCallback> _registeredCallbacks = [];
+    private readonly List<(IntPtr Handle, NvidiaShadowPlayCallback Callback)> _registeredCallbacks = [];
     private readonly object _captureCoreReadLock = new();
+    private readonly Queue<NvidiaShadowPlayCallbackNotification> _pendingCaptureCoreSignals = new();
     private IntPtr _libraryHandle;
     private CreateFactoryDelegate? _factory;
     private bool _factoryInitializationAttempted;
@@ -231,7 +232,7 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
 
             lock (_registeredCallbacks)
             {
-                _registeredCallbacks.Add(callback);
+                _registeredCallbacks.Add((handle, callback));
             }
 
             failureReason = string.Empty;
@@ -275,7 +276,7 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
     {
         lock (_registeredCallbacks)
         {
-            _registeredCallbacks.Clear();
+            _registeredCallbacks.RemoveAll(entry => entry.Handle == handle);
         }
 
         if (handle == IntPtr.Zero)
@@ -591,14 +592,16 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
                     if (TryParseCaptureCoreObserverSignal(line, out var parsed)
                         && IsRuntimeHintFresh(parsed.TimestampUtc, DateTimeOffset.UtcNow))
                     {
-                        _captureCoreOffset = stream.Position;
-                        notification = parsed;
-                        failureReason = string.Empty;
-                        return true;
+                        _pendingCaptureCoreSignals.Enqueue(parsed);
                     }
                 }
 
                 _captureCoreOffset = stream.Position;
+                if (_pendingCaptureCoreSignals.TryDequeue(out notification))
+                {
+                    failureReason = string.Empty;
+                    return true;
+                }
             }
         }
         catch (IOException ex)
