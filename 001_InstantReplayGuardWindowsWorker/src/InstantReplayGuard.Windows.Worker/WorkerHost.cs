@@ -48,7 +48,7 @@ public static class WorkerHostFactory
                 configuration.SetBasePath(AppContext.BaseDirectory);
                 if (configurationOverrides is not null && configurationOverrides.Count > 0)
                 {
-                    configuration.AddInMemoryCollection(configurationOverrides!);
+                    configuration.AddInMemoryCollection(configurationOverrides);
                 }
             })
             .ConfigureLogging(logging =>

@@ -156,8 +156,8 @@ internal sealed class DesktopWorkerEventPump : IAsyncDisposable
 
     private JsonNode? GetLatestRecentActivity()
     {
-        var status = SerializeNode(_keepAlive.GetStatus())?["recentEvents"] as JsonArray;
-        var firstEvent = status is not null && status.Count > 0 ? status[0] : null;
+        var recentEvents = SerializeNode(_keepAlive.GetStatus())?["recentEvents"] as JsonArray;
+        var firstEvent = recentEvents is not null && recentEvents.Count > 0 ? recentEvents[0] : null;
         return firstEvent is null
             ? null
             : JsonNode.Parse(firstEvent.ToJsonString());
