@@ -82,7 +82,7 @@ static class ObserverBuildFingerprintGate
     private static IReadOnlyList<string> ParseAllowList(string configuredAllowList)
     {
         var raw = string.IsNullOrWhiteSpace(configuredAllowList) ? "11.0.6." : configuredAllowList;
-        return raw.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToArray();
+        return raw.Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
     private static string ResolveDllPath(string configuredShadowPlayApiPath)

@@ -713,23 +713,23 @@ internal sealed class OverlayStateStore
     {
         lock (_gate)
         {
-            var recordToggle = BuildShortcutBinding("DVRToggle");
-            var recordAction = BuildShortcutBinding("RecordToggle");
+            var dvrToggleBinding = BuildShortcutBinding("DVRToggle");
+            var recordToggleBinding = BuildShortcutBinding("RecordToggle");
             var saveBinding = BuildShortcutBinding("DVRSave");
-            var hasConfiguredCaptureControls = recordToggle is not null || recordAction is not null || saveBinding is not null;
+            var hasConfiguredCaptureControls = dvrToggleBinding is not null || recordToggleBinding is not null || saveBinding is not null;
             var supportedActions = new[]
             {
-                recordToggle is null ? null : (object)new
+                dvrToggleBinding is null ? null : (object)new
                 {
-                    name = recordToggle.Name,
-                    display = recordToggle.DisplayText,
-                    virtualKeys = recordToggle.VirtualKeys
+                    name = dvrToggleBinding.Name,
+                    display = dvrToggleBinding.DisplayText,
+                    virtualKeys = dvrToggleBinding.VirtualKeys
                 },
-                recordAction is null ? null : (object)new
+                recordToggleBinding is null ? null : (object)new
                 {
-                    name = recordAction.Name,
-                    display = recordAction.DisplayText,
-                    virtualKeys = recordAction.VirtualKeys
+                    name = recordToggleBinding.Name,
+                    display = recordToggleBinding.DisplayText,
+                    virtualKeys = recordToggleBinding.VirtualKeys
                 },
                 saveBinding is null ? null : (object)new
                 {
@@ -758,8 +758,8 @@ internal sealed class OverlayStateStore
                     available = hasConfiguredCaptureControls,
                     mode = hasConfiguredCaptureControls ? "hotkey" : "disabled",
                     preferHotkeys = false,
-                    dvrToggle = recordToggle != null,
-                    recordToggle = recordAction != null,
+                    dvrToggle = dvrToggleBinding != null,
+                    recordToggle = recordToggleBinding != null,
                     dvrSave = saveBinding != null,
                     nativeIpc = false,
                     directCommand = false,
@@ -1410,14 +1410,12 @@ internal sealed class OverlayStateStore
         var match = CxNativeTimestampRegex.Match(line);
         if (match.Success)
         {
-            var parsedTimestamp = DateTime.TryParseExact(
+            if (DateTime.TryParseExact(
                 match.Groups["ts"].Value,
                 "yyyy-MM-dd'T'HH:mm:ss.fff",
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeLocal,
-                out var ts);
-
-            if (parsedTimestamp)
+                out var ts))
             {
                 timestamp = new DateTimeOffset(ts);
             }
@@ -1486,12 +1484,12 @@ internal sealed class OverlayStateStore
         {
             handled = true;
             var command = controlMatch.Groups["cmd"].Value.ToUpperInvariant();
-            var parsedFresh = IsFreshCaptureCoreRuntimeSignal(timestamp);
-            if (parsedFresh && command == "IR_START")
+            var isFresh = IsFreshCaptureCoreRuntimeSignal(timestamp);
+            if (isFresh && command == "IR_START")
             {
                 ApplyCaptureAction("IRStart", timestamp, "capturecore", line);
             }
-            else if (parsedFresh && command == "IR_STOP")
+            else if (isFresh && command == "IR_STOP")
             {
                 ApplyCaptureAction("IRStop", timestamp, "capturecore", line);
             }
@@ -2106,8 +2104,8 @@ internal sealed class OverlayStateStore
             return false;
         }
 
-        if (obj[key] is JsonValue object_value &&
-            object_value.TryGetValue<string>(out var result))
+        if (obj[key] is JsonValue jsonValue &&
+            jsonValue.TryGetValue<string>(out var result))
         {
             value = result;
             return true;

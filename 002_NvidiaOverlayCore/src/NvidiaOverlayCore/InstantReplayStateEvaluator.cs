@@ -121,28 +121,27 @@ internal static class InstantReplayStateEvaluator
         var runtimeOff = snapshot.RuntimeKnown && snapshot.RuntimeFresh && snapshot.RuntimeRunning == false;
         var staleKnownOn = IsStaleKnownOn(snapshot);
         var staleKnownOff = IsStaleKnownOff(snapshot);
-        var manualPause = policyEnabled && !allowEnableEnforcement;
+        var rulesBlocked = policyEnabled && !allowEnableEnforcement;
         var storageBlocked = policyEnabled && storageBlocking;
         var runtimeNeverObserved = IsRuntimeNeverObserved(snapshot);
         var runtimeStale = staleKnownOn || staleKnownOff || IsRuntimeStale(snapshot);
         var refreshRecommended = policyEnabled && allowEnableEnforcement && !storageBlocking && NeedsRuntimeRefresh(snapshot);
         var verificationPending = policyEnabled && allowEnableEnforcement && !storageBlocking && !staleKnownOn && !staleKnownOff && RequiresVerification(snapshot);
-        var verificationGracePending = verificationPending;
-        var verificationGraceElapsed = verificationGracePending && IsVerificationGraceElapsed(verificationStartedAt, now);
-        var recoveryBlocked = policyEnabled && !runtimeEnabled && allowEnableEnforcement && !storageBlocking && runtimeOff;
-        var recoveryArmed = runtimeOff && recoveryBlocked && !startupDelayPending && !enforcementInProgress && !cooldownPending;
+        var verificationGraceElapsed = verificationPending && IsVerificationGraceElapsed(verificationStartedAt, now);
+        var recoveryPending = policyEnabled && !runtimeEnabled && allowEnableEnforcement && !storageBlocking && runtimeOff;
+        var recoveryArmed = runtimeOff && recoveryPending && !startupDelayPending && !enforcementInProgress && !cooldownPending;
         var policyState = runtimeEnabled
             ? "on"
-            : storageBlocked || manualPause
+            : storageBlocked || rulesBlocked
                 ? "blocked"
-            : recoveryBlocked
+            : recoveryPending
                 ? "recovering"
-                : GetDisplayState(snapshot, verificationGracePending);
+                : GetDisplayState(snapshot, verificationPending);
 
         var stateClassification = policyState switch
         {
             "blocked" when storageBlocked => "blocked-storage",
-            "blocked" when manualPause => "blocked-rules",
+            "blocked" when rulesBlocked => "blocked-rules",
             "on" when staleKnownOn => "runtime-on-stale",
             "recovering" when enforcementInProgress => "enforcement-in-progress",
             "recovering" when startupDelayPending => "startup-delay",
@@ -178,7 +177,7 @@ internal static class InstantReplayStateEvaluator
             "unknown" when staleKnownOff => $"Last known runtime state is off, but the observation from {snapshot.RuntimeSource} at {snapshot.RuntimeObservedAt:O} is stale.",
             "unknown" when runtimeNeverObserved => "No NVIDIA runtime state has been observed yet for Instant Replay.",
             "unknown" when runtimeStale => "The last NVIDIA runtime state is stale, so Instant Replay is treated as unknown.",
-            "blocked" when manualPause => "Instant Replay Guard is paused by the current process rules.",
+            "blocked" when rulesBlocked => "Instant Replay Guard is paused by the current process rules.",
             "recovering" when startupDelayPending => "Instant Replay Guard is starting up and will verify or recover Instant Replay shortly.",
             "recovering" when cooldownPending && nextRecoveryAllowedAt.HasValue => $"Instant Replay Guard will retry recovery after {nextRecoveryAllowedAt.Value.LocalDateTime:t}.",
             "recovering" when runtimeOff => "Instant Replay Guard detected that Instant Replay is off and will re-enable it automatically.",
@@ -194,13 +193,13 @@ internal static class InstantReplayStateEvaluator
             refreshRecommended,
             runtimeNeverObserved,
             runtimeStale,
-            verificationGracePending,
+            verificationPending,
             verificationGraceElapsed,
-            recoveryBlocked,
+            recoveryPending,
             cooldownPending,
             startupDelayPending,
             enforcementInProgress,
-            manualPause,
+            rulesBlocked,
             storageBlocked,
             false,
             recoveryArmed,

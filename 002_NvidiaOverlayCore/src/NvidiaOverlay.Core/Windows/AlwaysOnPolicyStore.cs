@@ -22,7 +22,7 @@ internal sealed class AlwaysOnPolicyStore
                 Directory.CreateDirectory(parent);
             }
 
-            _settingsPath = settingsPath!;
+            _settingsPath = settingsPath;
         }
 
         var loadResult = Load();

@@ -35,8 +35,7 @@ internal sealed class DefaultInProcessObserverRuntime : IInProcessObserverRuntim
             ShadowPlayApiPath: options.ShadowPlayApiPath,
             DiagnosticsSink: _diagnosticsSink));
 
-        var service = detector.Resolve();
-        return service.RunAsync(sink, cancellationToken);
+        return detector.Resolve().RunAsync(sink, cancellationToken);
     }
 
     private string ResolveModeWithBuildGate(OverlayOptions options, ILogger logger, string requestedMode)

@@ -150,8 +150,7 @@ internal sealed class FallbackOverlayCommandExecutor : IOverlayCommandExecutor
             };
         }
 
-        var directResult = await _fallback.ExecuteAsync(candidate, cancellationToken);
-        return directResult;
+        return await _fallback.ExecuteAsync(candidate, cancellationToken);
     }
 
     private bool TryGetPrimarySuppression(out string summary)

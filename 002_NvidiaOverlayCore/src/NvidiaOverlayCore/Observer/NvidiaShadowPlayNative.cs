@@ -216,8 +216,7 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
         try
         {
             var callbackPointer = Marshal.GetFunctionPointerForDelegate(callback);
-            var size = 24;
-            using var buffer = new UnmanagedBuffer(size);
+            using var buffer = new UnmanagedBuffer(24);
             Marshal.WriteInt32(buffer.Pointer, 0x00, CallbackArgsVersion);
             Marshal.WriteInt32(buffer.Pointer, 0x04, callbackType);
             Marshal.WriteIntPtr(buffer.Pointer, 0x08, callbackPointer);
@@ -509,7 +508,7 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
 
             using var session = new UnmanagedBuffer(0x28);
             Marshal.WriteInt32(session.Pointer, 0x00, SetCaptureSessionParamStructVersion);
-            Marshal.WriteInt64(session.Pointer, 0x08, unchecked((long)0xFFFFFFFF));
+            Marshal.WriteInt64(session.Pointer, 0x08, 0xFFFFFFFF);
             Marshal.WriteInt32(session.Pointer, 0x10, 23);
             Marshal.WriteInt32(session.Pointer, 0x14, includePayload ? 4 : 0);
             Marshal.WriteIntPtr(session.Pointer, 0x18, payload?.Pointer ?? IntPtr.Zero);
@@ -791,8 +790,7 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
 
     private static bool? MapRuntimeRunning(int enabled, int running)
     {
-        var runningActive = running is 2 or 3;
-        if (runningActive)
+        if (running is 2 or 3)
         {
             return true;
         }
@@ -834,8 +832,8 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
         {
             var setup = Marshal.AllocHGlobal(0x40);
             var outPointer = Marshal.AllocHGlobal(IntPtr.Size);
-            var args = new byte[0x40];
-            Marshal.Copy(args, 0x00, setup, args.Length);
+            var zeros = new byte[0x40];
+            Marshal.Copy(zeros, 0x00, setup, zeros.Length);
             Marshal.WriteInt32(setup, 0x00, FactoryArgsVersion);
             Marshal.WriteInt32(setup, 0x04, interfaceVersion);
             Marshal.WriteInt32(setup, 0x08, client);
