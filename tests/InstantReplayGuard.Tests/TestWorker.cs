@@ -39,6 +39,9 @@ internal sealed class TestWorker : IAsyncDisposable
     public string CaptureCoreLog => Path.Combine(OverlayDirectory, "CaptureCore.log");
     public string PolicyPath => Path.Combine(Root, "always-on-policy.json");
 
+    /// <summary>The Unix sockets behind the two named pipes.</summary>
+    public string[] PipeFiles => [Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _requestPipe), Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _eventPipe)];
+
     /// <summary>The stand-in built by the README's test command (stubs/user32.dll.so); it also serves the ShadowPlay API.</summary>
     public static string StandInLibrary
     {

@@ -107,6 +107,19 @@ public sealed class WorkerTests
     }
 
     [Fact]
+    public async Task StoppedWorkerReleasesBothPipes()
+    {
+        var worker = new TestWorker();
+        await worker.StartAsync();
+        await worker.PayloadAsync("get-health");
+        Assert.All(worker.PipeFiles, file => Assert.True(File.Exists(file)));
+
+        await worker.DisposeAsync();
+
+        Assert.All(worker.PipeFiles, file => Assert.False(File.Exists(file)));
+    }
+
+    [Fact]
     public async Task WorkerWithoutBothPipeNamesSaysSoAndExitsWithOne()
     {
         var root = Directory.CreateTempSubdirectory("irg-test-").FullName;

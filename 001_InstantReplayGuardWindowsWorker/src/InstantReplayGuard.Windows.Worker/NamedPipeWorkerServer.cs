@@ -81,18 +81,21 @@ internal sealed class NamedPipeWorkerServer : IAsyncDisposable
     {
         while (!cancellationToken.IsCancellationRequested)
         {
+            NamedPipeServerStream? server = null;
             try
             {
-                var server = CreatePipeServer(_requestPipeName, PipeDirection.InOut);
+                server = CreatePipeServer(_requestPipeName, PipeDirection.InOut);
                 await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => HandleRequestClientAsync(server, cancellationToken), CancellationToken.None);
             }
             catch (OperationCanceledException)
             {
+                server?.Dispose();
                 break;
             }
             catch (Exception exception)
             {
+                server?.Dispose();
                 _logger.LogWarning(exception, "Named pipe request loop faulted.");
                 await Task.Delay(250, cancellationToken);
             }
@@ -103,18 +106,21 @@ internal sealed class NamedPipeWorkerServer : IAsyncDisposable
     {
         while (!cancellationToken.IsCancellationRequested)
         {
+            NamedPipeServerStream? server = null;
             try
             {
-                var server = CreatePipeServer(_eventPipeName, PipeDirection.Out);
+                server = CreatePipeServer(_eventPipeName, PipeDirection.Out);
                 await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => HandleEventClientAsync(server, cancellationToken), CancellationToken.None);
             }
             catch (OperationCanceledException)
             {
+                server?.Dispose();
                 break;
             }
             catch (Exception exception)
             {
+                server?.Dispose();
                 _logger.LogWarning(exception, "Named pipe event loop faulted.");
                 await Task.Delay(250, cancellationToken);
             }
