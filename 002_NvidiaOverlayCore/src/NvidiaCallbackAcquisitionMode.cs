@@ -413,7 +413,7 @@ internal sealed class NvidiaCallbackAcquisitionMode : IObserverAcquisitionMode
             return false;
         }
 
-        foreach (var notification in _callbackQueue.ToArray())
+        foreach (var notification in _callbackQueue.Reverse())
         {
             if (notification.CallbackId == 3)
             {

@@ -980,7 +980,7 @@ internal sealed class OverlayStateStore
         var freeGiB = default(double?);
         var low = false;
         var blocked = false;
-        var hasRecentIssue = storageEvent is not null;
+        var hasRecentIssue = InstantReplayStateEvaluator.IsRuntimeFresh(storageEvent?.Timestamp, DateTimeOffset.Now);
         string? reason = null;
 
         if (!string.IsNullOrWhiteSpace(driveRoot))
@@ -1013,9 +1013,8 @@ internal sealed class OverlayStateStore
             reason = "Unable to resolve the NVIDIA capture directory.";
         }
 
-        if (storageEvent is not null)
+        if (storageEvent is not null && hasRecentIssue)
         {
-            hasRecentIssue = true;
             blocked = true;
             reason = $"NVIDIA logs indicate a storage problem: {storageEvent.Message}";
         }
@@ -1575,7 +1574,8 @@ internal sealed class OverlayStateStore
 
         try
         {
-            var local = new DateTime(now.Year, now.Month, day, hour, minute, second, millisecond, DateTimeKind.Local);
+            var month = day > DateTime.DaysInMonth(now.Year, now.Month) ? now.AddMonths(-1) : now;
+            var local = new DateTime(month.Year, month.Month, day, hour, minute, second, millisecond, DateTimeKind.Local);
             var candidate = new DateTimeOffset(local);
             return candidate > now.AddMinutes(1) ? candidate.AddMonths(-1) : candidate;
         }
@@ -1648,7 +1648,7 @@ internal sealed class OverlayStateStore
             2 => "MRStop",
             3 => "IRStart",
             4 => "IRStop",
-            5 => "MRSave",
+            5 => "SaveReplay",
             _ => string.Empty
         };
 

@@ -169,6 +169,7 @@ public sealed class InstantReplayEvidenceTests
         Assert.True(decision.VerificationPending);
         Assert.Equal(graceElapsed, decision.VerificationGraceElapsed);
         Assert.Equal(expectedReason, decision.RecoveryReasonCode);
+        Assert.Equal(expectedReason == "verification-refresh-ready", decision.Reason.Contains("will attempt a non-destructive runtime refresh"));
         Assert.False(decision.ShouldAttemptRecovery);
     }
 

@@ -74,6 +74,17 @@ public sealed class ObserverTests : IDisposable
     }
 
     [Fact]
+    public async Task CallbackMode_StatusUnknown_NewestBufferedCallbackGivesRuntime()
+    {
+        var native = new FakeNative { Status = null, CallbacksOnRegister = [3, 4] };
+        var sink = new RecordingSink();
+
+        await new NvidiaCallbackAcquisitionMode(CallbackOptions() with { Once = true }, native).RunAsync(sink, CancellationToken.None).WaitAsync(WaitLimit);
+
+        Assert.Equal(new bool?[] { false, false }, sink.Events.Select(evt => evt.RuntimeRunning));
+    }
+
+    [Fact]
     public void CallbackNative_TwoSignalsBetweenReads_AreReadInOrder()
     {
         var log = Path.Combine(_overlayDirectory, "CaptureCore.log");
@@ -212,6 +223,10 @@ public sealed class ObserverTests : IDisposable
 
         public bool CreateSucceeds { get; init; } = true;
 
+        public bool? Status { get; init; } = true;
+
+        public int[] CallbacksOnRegister { get; init; } = [];
+
         public Queue<(bool Ok, NvidiaShadowPlayCallbackNotification Notification, string Reason)> Reads { get; } = new();
 
         public List<nint> Released { get; } = new();
@@ -225,7 +240,7 @@ public sealed class ObserverTests : IDisposable
 
         public bool TryGetStatus(nint handle, out bool? runtimeRunning, out string failureReason)
         {
-            runtimeRunning = true;
+            runtimeRunning = Status;
             failureReason = string.Empty;
             return true;
         }
@@ -245,6 +260,11 @@ public sealed class ObserverTests : IDisposable
 
         public bool TryRegisterCallback(nint handle, int callbackType, NvidiaShadowPlayCallback callback, nint context, out string failureReason)
         {
+            foreach (var callbackId in CallbacksOnRegister)
+            {
+                callback(callbackId, 0, 0);
+            }
+
             failureReason = string.Empty;
             return true;
         }

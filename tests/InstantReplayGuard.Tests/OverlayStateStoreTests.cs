@@ -61,6 +61,10 @@ public sealed class OverlayStateStoreTests : IDisposable
         var store = CreateStore();
         Assert.True(store.ReadRecordingSnapshot().Active);
 
+        WriteCxNative($"{DateTime.Now.AddSeconds(-1.5):yyyy-MM-dd'T'HH:mm:ss.fff}[I] CaptureSessionControl: session: 1, cmd: 5, pid: 42");
+        store.RefreshFromDisk();
+        Assert.True(store.ReadRecordingSnapshot().Active);
+
         File.AppendAllText(consolePath, $"{ConsoleStamp(DateTime.Now.AddSeconds(-1))} INFO ShadowPlay Manual Record saved\n");
         store.RefreshFromDisk();
 
@@ -105,6 +109,17 @@ public sealed class OverlayStateStoreTests : IDisposable
 
         Assert.True(storage.Blocking);
         Assert.Equal("Recording stopped: disk full", storage.LastStorageEventMessage);
+    }
+
+    [Fact]
+    public void OldDiskFullInALogDoesNotBlockStorage()
+    {
+        File.WriteAllText(Path.Combine(_dir, "console.log"), $"{ConsoleStamp(DateTime.Now.AddMinutes(-20))} ERROR Recording stopped: disk full\n");
+
+        var storage = CreateStore().ReadStorageDiagnosis();
+
+        Assert.False(storage.Blocking);
+        Assert.NotNull(storage.LastStorageEventAt);
     }
 
     [Fact]

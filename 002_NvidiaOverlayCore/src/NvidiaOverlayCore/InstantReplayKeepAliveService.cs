@@ -73,9 +73,12 @@ internal sealed class InstantReplayKeepAliveService : BackgroundService
     {
         var state = _policyStore.SetPollIntervalSeconds(seconds);
         RecordExternalEvent("poll-interval-changed", "Poll interval changed", $"Instant Replay Guard checks every {state.PollIntervalSeconds} seconds.");
-        if (_wakeSignal.CurrentCount == 0)
+        lock (_gate)
         {
-            _wakeSignal.Release();
+            if (_wakeSignal.CurrentCount == 0)
+            {
+                _wakeSignal.Release();
+            }
         }
 
         return GetStatus();

@@ -170,7 +170,7 @@ internal static class InstantReplayStateEvaluator
             "off" when staleKnownOff => $"Last known runtime state is off via {snapshot.RuntimeSource} at {snapshot.RuntimeObservedAt:O}, but that observation is stale. Instant Replay Guard will verify current state before any recovery.",
             "verifying" when !verificationStartedAt.HasValue => "Instant Replay Guard is verifying current NVIDIA runtime state non-destructively before considering recovery.",
             "verifying" when !verificationGraceElapsed => "Instant Replay Guard is waiting for a fresh runtime signal before attempting a non-destructive refresh.",
-            "verifying" when recoveryArmed => "Instant Replay Guard will attempt a non-destructive runtime refresh because NVIDIA runtime state is still unknown.",
+            "verifying" when CanRetryUnknownRecovery(lastUnknownRecoveryAttemptAt, now) => "Instant Replay Guard will attempt a non-destructive runtime refresh because NVIDIA runtime state is still unknown.",
             "verifying" when staleKnownOff => $"Last known runtime state is off, but the observation from {snapshot.RuntimeSource} at {snapshot.RuntimeObservedAt:O} is stale. Instant Replay Guard will verify state before recovery.",
             "verifying" => "Instant Replay Guard is waiting before retrying a non-destructive runtime refresh.",
             "unknown" when staleKnownOn => $"Last known runtime state is on, but the observation from {snapshot.RuntimeSource} at {snapshot.RuntimeObservedAt:O} is stale.",

@@ -735,7 +735,8 @@ internal sealed class NvidiaShadowPlayNative : INvidiaShadowPlayNative
         try
         {
             var localNow = now.ToLocalTime();
-            var parsed = new DateTime(localNow.Year, localNow.Month, day, hour, minute, second, millisecond, DateTimeKind.Local);
+            var month = day > DateTime.DaysInMonth(localNow.Year, localNow.Month) ? localNow.AddMonths(-1) : localNow;
+            var parsed = new DateTime(month.Year, month.Month, day, hour, minute, second, millisecond, DateTimeKind.Local);
             timestamp = new DateTimeOffset(parsed);
             if (timestamp > localNow.AddMinutes(1))
             {
